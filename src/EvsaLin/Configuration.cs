@@ -179,3 +179,43 @@ public sealed class TelephonyInfo
     [JsonPropertyName("speed_dial")] public SpeedDialEntry[] SpeedDial { get; set; } = Array.Empty<SpeedDialEntry>();
     [JsonPropertyName("conference_room")] public string? ConferenceRoom { get; set; }
 }
+
+public sealed class AccountInfo
+{
+    [JsonPropertyName("server")] public string? Server { get; set; }
+    [JsonPropertyName("port")] public int Port { get; set; } = 5060;
+    [JsonPropertyName("transport")] public string? Transport { get; set; }
+    [JsonPropertyName("username")] public string? Username { get; set; }
+    [JsonPropertyName("auth_username")] public string? AuthUsername { get; set; }
+    [JsonPropertyName("password")] public string? Password { get; set; }
+    [JsonPropertyName("extension")] public string? Extension { get; set; }
+    [JsonPropertyName("display_name")] public string? DisplayName { get; set; }
+    [JsonPropertyName("domain")] public string? Domain { get; set; }
+    [JsonPropertyName("enabled")] public bool Enabled { get; set; } = true;
+}
+
+public sealed class DeviceInfo
+{
+    [JsonPropertyName("device_id")] public string? DeviceId { get; set; }
+    [JsonPropertyName("device_token")] public string? DeviceToken { get; set; }
+}
+
+public sealed class BlfEntry
+{
+    [JsonPropertyName("extension")] public string? Extension { get; set; }
+    [JsonPropertyName("label")] public string? Label { get; set; }
+}
+
+public sealed class SpeedDialEntry
+{
+    [JsonPropertyName("number")] public string? Number { get; set; }
+    [JsonPropertyName("label")] public string? Label { get; set; }
+}
+
+public sealed class CallEntry
+{
+    [JsonPropertyName("number")] public string Number { get; set; } = "";
+    [JsonPropertyName("when")] public DateTime When { get; set; }
+    [JsonPropertyName("direction")] public string Direction { get; set; } = "out";
+    [JsonPropertyName("seconds")] public int Seconds { get; set; }
+}

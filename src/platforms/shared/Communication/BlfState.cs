@@ -7,3 +7,11 @@ internal enum BlfState
     Ringing = 2,
     Busy = 3,
 }
+
+/// <summary>One monitored extension and its live state on the Lines page.</summary>
+internal sealed class BlfLine
+{
+    public string Extension { get; set; } = "";
+    public string Label { get; set; } = "";
+    public BlfState State { get; set; }
+}
