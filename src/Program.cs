@@ -314,6 +314,7 @@ public class MainWindow : Window
     private void RebuildUi()
     {
         bool callShown = _callPanel != null || _callInProgress;
+        Detach(_root); // the controls kept in fields are reused by the new tree
         _callTimer?.Stop();
         _callTimer = null;
         _tabButtons.Clear();
@@ -335,6 +336,25 @@ public class MainWindow : Window
         }
         if (callShown)
             ShowCallPanel();
+    }
+
+    private static void Detach(Control? control)
+    {
+        switch (control)
+        {
+            case Panel panel:
+                foreach (var child in panel.Children.ToList()) Detach(child);
+                panel.Children.Clear();
+                break;
+            case Decorator decorator:
+                Detach(decorator.Child);
+                decorator.Child = null;
+                break;
+            case ContentControl content:
+                Detach(content.Content as Control);
+                content.Content = null;
+                break;
+        }
     }
 
     private void BuildTabs()
