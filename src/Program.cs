@@ -979,6 +979,7 @@ public class MainWindow : Window
         var overlay = new Border
         {
             Background = Bg,
+            Margin = new Thickness(0, _header.Height, 0, 0), // below the header, as on Windows
             Child = new StackPanel
             {
                 Margin = new Thickness(28, 40, 28, 0),
