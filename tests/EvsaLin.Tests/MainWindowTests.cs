@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -107,5 +108,25 @@ public class MainWindowTests
         Assert.True(Ui.Shows(window, "Do not disturb"));
         Assert.Contains("\"dnd\": true", File.ReadAllText(Path.Combine(data, "ui.json")));
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Address_change_re_registers_and_reports()
+    {
+        var data = Ui.NewHomeWithConfig(Config);
+        var window = Ui.Open();
+        Assert.True(Ui.WaitFor(() => Ui.Log(data).Contains("SIP registering")));
+
+        using (Process.Start("ip", "addr add 127.0.0.77/8 dev lo")!) { }
+        try
+        {
+            Assert.True(Ui.WaitFor(() => Ui.Log(data).Contains("NETWORK address changed")));
+            Assert.True(Ui.WaitFor(() => Ui.Log(data).Split("SIP registering").Length > 2));
+        }
+        finally
+        {
+            using (Process.Start("ip", "addr del 127.0.0.77/8 dev lo")!) { }
+            window.Close();
+        }
     }
 }
