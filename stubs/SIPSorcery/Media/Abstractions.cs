@@ -1,4 +1,5 @@
-// Stands in for the SIPSorcery package (SIPSorceryMedia.Abstractions), which cannot be had here.
+// Stands in for the SIPSorcery package (SIPSorceryMedia.Abstractions), which cannot be had here:
+// the audio source/sink shapes EvsaLin's PcmAudioEndPoint implements and the media session drives.
 using System.Net;
 
 namespace SIPSorceryMedia.Abstractions;
@@ -22,6 +23,7 @@ public sealed class AudioFormat
     }
 
     public AudioCodecsEnum Codec { get; }
+    /// <summary>The RTP payload type (static for G.711).</summary>
     public int FormatID { get; }
     public string FormatName => Codec.ToString();
     public int ClockRate { get; }
@@ -44,21 +46,36 @@ public interface IAudioEncoder
 public interface IAudioSource
 {
     event EncodedSampleDelegate? OnAudioSourceEncodedSample;
+    event Action<EncodedAudioFrame>? OnAudioSourceEncodedFrameReady;
+    event RawAudioSampleDelegate? OnAudioSourceRawSample;
+    event SourceErrorDelegate? OnAudioSourceError;
     List<AudioFormat> GetAudioSourceFormats();
     void SetAudioSourceFormat(AudioFormat audioFormat);
+    void RestrictFormats(Func<AudioFormat, bool> filter);
     Task StartAudio();
+    Task PauseAudio();
+    Task ResumeAudio();
     Task CloseAudio();
+    bool IsAudioSourcePaused();
+    bool HasEncodedAudioSubscribers();
+    void ExternalAudioSourceRawSample(AudioSamplingRatesEnum samplingRate, uint durationMilliseconds, short[] sample);
 }
 
 public interface IAudioSink
 {
+    event SourceErrorDelegate? OnAudioSinkError;
     List<AudioFormat> GetAudioSinkFormats();
     void SetAudioSinkFormat(AudioFormat audioFormat);
+    void RestrictFormats(Func<AudioFormat, bool> filter);
     void GotAudioRtp(IPEndPoint remoteEndPoint, uint ssrc, uint seqnum, uint timestamp, int payloadID, bool marker, byte[] payload);
+    void GotEncodedMediaFrame(EncodedAudioFrame frame);
     Task StartAudioSink();
+    Task PauseAudioSink();
+    Task ResumeAudioSink();
     Task CloseAudioSink();
 }
 
+/// <summary>The formats an endpoint supports, narrowed by RestrictFormats (kept in order).</summary>
 public sealed class MediaFormatManager<T>
 {
     private readonly List<T> _formats;
