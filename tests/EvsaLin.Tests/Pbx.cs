@@ -29,12 +29,16 @@ internal static class Pbx
     static readonly string Dir = Path.Combine(Root, "stubs", "pbx");
     static readonly string Traces = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "evsalin-sipp")).FullName;
 
+    static bool started;
+
+    /// <summary>Runs start.sh once per test run: it starts Kamailio and coturn where they don't answer.</summary>
     public static void EnsureServers()
     {
-        if (SipAnswers()) return;
+        if (started) return;
         var p = Process.Start("bash", Path.Combine(Dir, "start.sh"));
         p.WaitForExit();
         if (p.ExitCode != 0) throw new InvalidOperationException("stubs/pbx/start.sh failed");
+        started = true;
     }
 
     /// <summary>Starts a sipp phone for <paramref name="scenario"/> registered as <paramref name="extension"/>;
@@ -77,11 +81,6 @@ internal static class Pbx
         return p;
     }
 
-    static bool SipAnswers()
-    {
-        try { using var c = new TcpClient(); c.Connect(IPAddress.Loopback, 5060); return true; }
-        catch (SocketException) { return false; }
-    }
 
     /// <summary>A free UDP port p with p..p+span-1 free too (sipp's echo takes the media port and +2).</summary>
     static int FreePort(int span)
