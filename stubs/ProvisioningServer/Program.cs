@@ -68,6 +68,7 @@ app.MapGet("/updates/{name}", (string name) =>
     return File.Exists(path) ? Results.Bytes(File.ReadAllBytes(path), "application/octet-stream") : Results.NotFound();
 });
 
+Load(); // data.json is there from the start, for a tester to edit
 app.Run();
 
 IResult Activate(HttpContext ctx, JsonObject data, string body)

@@ -28,7 +28,7 @@ public class NatTests
     [Fact]
     public async Task CallMediaGoesThroughTheTurnRelay()
     {
-        var speaker = ToneInSpeakerOut();
+        var speaker = TestApp.ToneInSpeakerOut();
         using var echo = Pbx.Phone("uas_echo.xml", "2000");
         using var app = new Phone("1001", edit: Turn("turnpw")).Registered();
         Assert.True(await app.Sip.CallAsync("2000"), string.Join("\n", app.Log));
@@ -38,7 +38,7 @@ public class NatTests
         lock (app.Log) log = string.Join("\n", app.Log);
         var relay = Regex.Match(log, @"TURN: relay 127\.0\.0\.1:(\d+) allocated").Groups[1].Value;
         Assert.Matches($@"INVITE sip:[^\n]*\n[\s\S]*c=IN IP4 127\.0\.0\.1\s+t=0 0\s+m=audio {relay} RTP/AVP", echo.Trace);
-        Assert.True(Phone.WaitFor(() => Loud(speaker)), "the tone did not come back through the relay");
+        Assert.True(Phone.WaitFor(() => TestApp.Loud(speaker)), "the tone did not come back through the relay");
 
         app.Sip.Hangup();
         Assert.True(app.Logged($"TURN: relay 127.0.0.1:{relay} released"));
@@ -53,30 +53,5 @@ public class NatTests
         Assert.True(app.Logged("TURN: allocate refused by 127.0.0.1:3478: 401") && app.Logged("TURN: allocation failed"));
         Assert.True(app.Reached(SipCallState.Connected, "2000"));
         app.Sip.Hangup();
-    }
-
-    /// <summary>A 440 Hz tone for the microphone, a fresh speaker file (SDL opens both with the call).</summary>
-    private static string ToneInSpeakerOut()
-    {
-        var dir = Directory.CreateTempSubdirectory("evsalin-turn-").FullName;
-        var tone = new byte[8000 * 2 * 10];
-        for (int i = 0; i < tone.Length / 2; i++)
-            BitConverter.TryWriteBytes(tone.AsSpan(i * 2), (short)(8000 * Math.Sin(2 * Math.PI * 440 * i / 8000.0)));
-        File.WriteAllBytes(Path.Combine(dir, "tone.raw"), tone);
-        TestApp.SetEnv("SDL_DISKAUDIOFILEIN", Path.Combine(dir, "tone.raw"));
-        TestApp.SetEnv("SDL_DISKAUDIOFILE", Path.Combine(dir, "speaker.raw"));
-        return Path.Combine(dir, "speaker.raw");
-    }
-
-    private static bool Loud(string file)
-    {
-        if (!File.Exists(file)) return false;
-        using var s = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        var data = new byte[s.Length];
-        s.ReadExactly(data);
-        int loud = 0;
-        for (int i = 0; i + 1 < data.Length; i += 2)
-            if (Math.Abs((int)BitConverter.ToInt16(data, i)) > 2000) loud++;
-        return loud > 800;
     }
 }

@@ -9,21 +9,14 @@ public class SipCallTests
     [Fact]
     public async Task CallToTheEchoCarriesAudioAndDtmfHoldsAndHangsUp()
     {
-        // A tone for the microphone, a fresh file for the speaker (SDL opens them with the call).
-        var dir = Directory.CreateTempSubdirectory("evsalin-echo-").FullName;
-        var tone = new byte[8000 * 2 * 10];
-        for (int i = 0; i < tone.Length / 2; i++)
-            BitConverter.TryWriteBytes(tone.AsSpan(i * 2), (short)(8000 * Math.Sin(2 * Math.PI * 440 * i / 8000.0)));
-        File.WriteAllBytes(Path.Combine(dir, "tone.raw"), tone);
-        TestApp.SetEnv("SDL_DISKAUDIOFILEIN", Path.Combine(dir, "tone.raw"));
-        TestApp.SetEnv("SDL_DISKAUDIOFILE", Path.Combine(dir, "speaker.raw"));
+        var speaker = TestApp.ToneInSpeakerOut();
 
         using var echo = Pbx.Phone("uas_echo.xml", "2000");
         using var app = new Phone("1001").Registered();
         Assert.True(await app.Sip.CallAsync("2000"), string.Join("\n", app.Log));
         Assert.True(app.Reached(SipCallState.Ringing) && app.Reached(SipCallState.Connected, "2000"));
         Assert.True(app.Sip.IsCallActive);
-        Assert.True(Phone.WaitFor(() => Loud(Path.Combine(dir, "speaker.raw"))), "the tone did not come back");
+        Assert.True(Phone.WaitFor(() => TestApp.Loud(speaker)), "the tone did not come back");
 
         // A keypad digit goes out as RTP telephone-event (seen on loopback; tests run as root).
         using var sniffer = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Udp);
@@ -50,18 +43,6 @@ public class SipCallTests
                 return true;
         }
         return false;
-    }
-
-    private static bool Loud(string file)
-    {
-        if (!File.Exists(file)) return false;
-        using var s = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        var data = new byte[s.Length];
-        s.ReadExactly(data);
-        int loud = 0;
-        for (int i = 0; i + 1 < data.Length; i += 2)
-            if (Math.Abs((int)BitConverter.ToInt16(data, i)) > 2000) loud++;
-        return loud > 800; // a tenth of a second of tone
     }
 
     [Fact]

@@ -33,4 +33,29 @@ public static class TestApp
         SetEnv("SDL_DISKAUDIOFILE", Path.Combine(dir, "speaker.raw"));
         File.WriteAllBytes(Path.Combine(dir, "mic.raw"), new byte[16000 * 10]);
     }
+
+    /// <summary>A 440 Hz tone for the microphone, a fresh speaker file (SDL opens both with the call).</summary>
+    public static string ToneInSpeakerOut()
+    {
+        var dir = Directory.CreateTempSubdirectory("evsalin-tone-").FullName;
+        var tone = new byte[8000 * 2 * 10];
+        for (int i = 0; i < tone.Length / 2; i++)
+            BitConverter.TryWriteBytes(tone.AsSpan(i * 2), (short)(8000 * Math.Sin(2 * Math.PI * 440 * i / 8000.0)));
+        File.WriteAllBytes(Path.Combine(dir, "tone.raw"), tone);
+        SetEnv("SDL_DISKAUDIOFILEIN", Path.Combine(dir, "tone.raw"));
+        SetEnv("SDL_DISKAUDIOFILE", Path.Combine(dir, "speaker.raw"));
+        return Path.Combine(dir, "speaker.raw");
+    }
+
+    public static bool Loud(string file)
+    {
+        if (!File.Exists(file)) return false;
+        using var s = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        var data = new byte[s.Length];
+        s.ReadExactly(data);
+        int loud = 0;
+        for (int i = 0; i + 1 < data.Length; i += 2)
+            if (Math.Abs((int)BitConverter.ToInt16(data, i)) > 2000) loud++;
+        return loud > 800; // a tenth of a second of tone
+    }
 }

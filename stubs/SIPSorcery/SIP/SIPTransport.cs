@@ -376,19 +376,26 @@ public sealed class SIPTransport
         if (tx.Request.Method == SIPMethodsEnum.INVITE && resp.StatusCode >= 300 && first)
         {
             // ACK for a failure belongs to the INVITE's transaction: same branch, same hop.
-            var req = tx.Request;
-            var ack = new SIPRequest { Method = SIPMethodsEnum.ACK, URI = req.URI };
-            ack.Header.Vias = new List<string> { req.Header.Vias[0] };
-            ack.Header.Routes = req.Header.Routes;
-            ack.Header.From = req.Header.From;
+            var ack = SameHop(tx.Request, SIPMethodsEnum.ACK);
             ack.Header.To = resp.Header.To;
-            ack.Header.CallId = req.Header.CallId;
-            ack.Header.CSeq = req.Header.CSeq;
-            ack.Header.CSeqMethod = SIPMethodsEnum.ACK;
             tx.Ack = (ack.ToBytes(), tx.Channel, tx.Remote);
         }
         if (tx.Ack is { } a && (resp.StatusCode >= 300 || !first))
             try { Send(a.channel, a.remote, a.data, tx.Host); } catch { }
+    }
+
+    /// <summary>A request on an INVITE's own hop (its CANCEL, or the ACK of a failure): same Via, route, dialog ids and CSeq number.</summary>
+    internal static SIPRequest SameHop(SIPRequest invite, SIPMethodsEnum method)
+    {
+        var req = new SIPRequest { Method = method, URI = invite.URI };
+        req.Header.Vias = new List<string> { invite.Header.Vias[0] };
+        req.Header.Routes = invite.Header.Routes;
+        req.Header.From = invite.Header.From;
+        req.Header.To = invite.Header.To;
+        req.Header.CallId = invite.Header.CallId;
+        req.Header.CSeq = invite.Header.CSeq;
+        req.Header.CSeqMethod = method;
+        return req;
     }
 
     private void OnRequest(SIPRequest req)

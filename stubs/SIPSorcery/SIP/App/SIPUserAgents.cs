@@ -380,15 +380,7 @@ public sealed class SIPUserAgent
         else if (_placing && _inviteTx is { } tx && !_cancelled)
         {
             _cancelled = true;
-            var invite = tx.Request;
-            var cancel = new SIPRequest { Method = SIPMethodsEnum.CANCEL, URI = invite.URI };
-            cancel.Header.Vias = new List<string> { invite.Header.Vias[0] };
-            cancel.Header.Routes = invite.Header.Routes;
-            cancel.Header.From = invite.Header.From;
-            cancel.Header.To = invite.Header.To;
-            cancel.Header.CallId = invite.Header.CallId;
-            cancel.Header.CSeq = invite.Header.CSeq;
-            cancel.Header.CSeqMethod = SIPMethodsEnum.CANCEL;
+            var cancel = SIPTransport.SameHop(tx.Request, SIPMethodsEnum.CANCEL);
             _transport.SendRequest(cancel, tx.Channel, tx.Remote, tx.Host, keepVia: true);
         }
     }
