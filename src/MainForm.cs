@@ -70,6 +70,7 @@ public sealed class MainForm : Form
     private string? _lastReportedIp;
     private string? _lastSipRestartIp;
     private bool _lastReportedRegistered;
+    private bool _refreshingAudio;
 
     // ---- Window dragging (borderless form) ----
     [DllImport("user32.dll")] private static extern bool ReleaseCapture();
@@ -633,7 +634,7 @@ public sealed class MainForm : Form
         {
             if (_cbSpeaker.SelectedItem is not AudioDeviceItem item) return;
             _settings.SpeakerId = item.Id; _settings.SpeakerName = item.Name; _settings.Save();
-            if (!_sip.IsCallActive) StartSip();
+            if (!_sip.IsCallActive && !_refreshingAudio) StartSip(); // not when the page only reselects it
             // Move this app's audio to the chosen output device.
             _audio.ApplyAppAudio(item.Id);
             UpdateSpeakerMuteButton();
@@ -677,7 +678,7 @@ public sealed class MainForm : Form
         {
             if (_cbMic.SelectedItem is not AudioDeviceItem item) return;
             _settings.MicId = item.Id; _settings.MicName = item.Name; _settings.Save();
-            if (!_sip.IsCallActive) StartSip();
+            if (!_sip.IsCallActive && !_refreshingAudio) StartSip();
             _volMic.Value = _audio.GetMicVolume(item.Id);
             if (_pageAudio?.Visible == true) _audio.StartMicMonitor(item.Id);
         };
@@ -729,6 +730,7 @@ public sealed class MainForm : Form
     {
         try
         {
+            _refreshingAudio = true;
             _cbSpeaker.Items.Clear();
             foreach (var d in _audio.Speakers()) _cbSpeaker.Items.Add(d);
             SelectDevice(_cbSpeaker, _settings.SpeakerId);
@@ -748,6 +750,7 @@ public sealed class MainForm : Form
             _micMissingNote!.Visible = _cbMic.Items.Count == 0;
         }
         catch (Exception ex) { Log("AUDIO refresh failed: " + ex.Message); }
+        finally { _refreshingAudio = false; }
     }
 
     private static void SelectDevice(ComboBox combo, string? id)
@@ -1216,6 +1219,11 @@ public sealed class MainForm : Form
             SaveSipOverride();
             Log("SIP override cleared");
             HideSipSettings();
+            // The override was written into _cfg.Account: take the provisioned config back from disk.
+            var stored = SecureStore.Load(ConfigPath);
+            _cfg = string.IsNullOrWhiteSpace(stored) ? null : JsonSerializer.Deserialize<AppConfig>(stored, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            if (_cfg == null) { SignOutToActivation(); return; }
+            ApplyTimers();
             StartSip();
             UpdateHeader();
             RefreshDeviceInfo();

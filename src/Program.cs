@@ -65,6 +65,7 @@ public class MainWindow : Window
     private bool _incomingCall;
     private bool _callInProgress;
     private bool _callWasIncoming;
+    private bool _refreshingAudio;
 
     // What the server was last told about this machine, so an IP or
     // registration change is reported straight away.
@@ -701,12 +702,14 @@ public class MainWindow : Window
         _micBox.HorizontalAlignment = HorizontalAlignment.Stretch;
         _speakerBox.SelectionChanged += (_, _) =>
         {
+            if (_refreshingAudio) return; // the lists being filled, not a choice
             _settings.SpeakerName = _speakerBox.SelectedItem as string;
             _settings.Save();
             if (!_sip.IsCallActive) StartSip();
         };
         _micBox.SelectionChanged += (_, _) =>
         {
+            if (_refreshingAudio) return;
             _settings.MicName = _micBox.SelectedItem as string;
             _settings.Save();
             if (!_sip.IsCallActive) StartSip();
@@ -819,6 +822,7 @@ public class MainWindow : Window
     {
         try
         {
+            _refreshingAudio = true;
             var speakers = SipService.PlaybackDevices();
             var mics = SipService.RecordingDevices();
             _speakerBox.ItemsSource = speakers;
@@ -838,6 +842,7 @@ public class MainWindow : Window
         {
             Log("AUDIO device list failed: " + ex.Message);
         }
+        finally { _refreshingAudio = false; }
     }
 
     private void RefreshDeviceInfo()

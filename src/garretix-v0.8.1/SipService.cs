@@ -510,6 +510,14 @@ internal sealed class SipService : IDisposable
                 return;
             }
             _incoming = uas;
+            // The caller may give up while it rings: the line is free again.
+            uas.CallCancelled += (cancelled, _) =>
+            {
+                if (_incoming != cancelled) return;
+                _incoming = null;
+                _log($"SIP incoming call from {from} cancelled");
+                CallStateChanged?.Invoke(SipCallState.Idle, "Call ended");
+            };
             RemoteParty = from;
             _log($"SIP incoming call from {from}");
             // 180 Ringing so the caller's side keeps the extension ringing.

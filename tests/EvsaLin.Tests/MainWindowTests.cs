@@ -55,10 +55,19 @@ public class MainWindowTests
         var speakers = SipService.PlaybackDevices();
         Assert.NotEmpty(speakers);
         Assert.Equal(speakers, boxes[0].Items.Cast<string>());
+        boxes[0].SelectedItem = null; // SDL's disk driver lists one device, which the tab has selected already
         boxes[0].SelectedItem = speakers[^1];
         Ui.Pump();
         Assert.Contains($"\"speaker_name\": \"{speakers[^1]}\"", File.ReadAllText(Path.Combine(data, "ui.json")));
         Assert.True(Ui.Shows(window, "SDL"));
+
+        // Coming back to the tab keeps the choice and leaves SIP as it is.
+        var starts = Ui.Log(data).Split("SIP registering").Length;
+        Ui.Click(window, "DIALER");
+        Ui.Click(window, "AUDIO");
+        Assert.Equal(speakers[^1], boxes[0].SelectedItem);
+        Assert.Contains($"\"speaker_name\": \"{speakers[^1]}\"", File.ReadAllText(Path.Combine(data, "ui.json")));
+        Assert.Equal(starts, Ui.Log(data).Split("SIP registering").Length);
         window.Close();
     }
 

@@ -58,6 +58,15 @@ public class SipCallTests
     public async Task IncomingCallRingsAndIsAnswered()
     {
         using var app = new Phone("1001").Registered();
+        // A caller that gives up while it rings leaves the line free for the next call.
+        using (var gaveUp = new Phone("1002").Registered())
+        {
+            var calling = gaveUp.Sip.CallAsync("1001");
+            Assert.True(Phone.WaitFor(() => app.Reached(SipCallState.Incoming, "1002")));
+            gaveUp.Sip.Hangup();
+            Assert.False(await calling);
+            Assert.True(Phone.WaitFor(() => app.Reached(SipCallState.Idle, "Call ended")));
+        }
         using var caller = Pbx.Caller(to: "1001", expect: 200);
         Assert.True(Phone.WaitFor(() => app.Reached(SipCallState.Incoming, "1003")));
         Assert.True(await app.Sip.AnswerAsync());

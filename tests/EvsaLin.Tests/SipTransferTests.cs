@@ -43,6 +43,7 @@ public class SipTransferTests
 
         // COMPLETE: REFER naming the consulted party with Replaces for the consult dialog.
         Assert.True(await app.Sip.StartAttendedTransferAsync("2002"));
+        Assert.True(transferee.WaitFor("CSeq: 5 ACK")); // the hold is done, as before a person presses COMPLETE
         Assert.True(await app.Sip.CompleteAttendedTransferAsync(), string.Join("\n", app.Log));
         Assert.Matches(@"Refer-To: <sip:2002@127\.0\.0\.1\?Replaces=[^%]+%3Bto-tag%3D[^%]+%3Bfrom-tag%3D[^>]+>", transferee.Trace);
         Assert.False(app.Sip.IsCallActive || app.Sip.HasConsultCall);

@@ -204,6 +204,8 @@ internal sealed class SIPServerTransaction
     public byte[]? LastResponse { get; set; }
     public bool IsFinal { get; set; }
     public TaskCompletionSource Acked { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    /// <summary>Told of a CANCEL that ended this INVITE before its final response.</summary>
+    public Action<SIPRequest>? Cancelled { get; set; }
 }
 
 public sealed class SIPTransport
@@ -417,6 +419,7 @@ public sealed class SIPTransport
                 var resp = SIPResponse.For(invite.Request, SIPResponseStatusCodesEnum.RequestTerminated, null);
                 resp.Header.To!.ToTag ??= SIPParams.NewTag();
                 SendResponse(invite.Request, resp);
+                invite.Cancelled?.Invoke(req);
             }
             return;
         }

@@ -215,9 +215,13 @@ public sealed class SIPServerUserAgent
     {
         _transport = transport;
         Invite = invite;
+        if (transport.ServerTransaction(invite) is { } tx) tx.Cancelled = cancel => CallCancelled?.Invoke(this, cancel);
     }
 
     internal SIPRequest Invite { get; }
+
+    /// <summary>The caller cancelled the INVITE before it was answered (the stack has sent 487).</summary>
+    public event Action<SIPServerUserAgent, SIPRequest>? CallCancelled;
     internal string LocalTag { get; } = SIPParams.NewTag();
 
     internal SIPResponse Response(SIPResponseStatusCodesEnum status, string? reason)
