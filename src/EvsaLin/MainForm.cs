@@ -30,7 +30,7 @@ public sealed class MainForm : Form
     private Panel _host = null!;
     private ToggleSwitch _dndSwitch = null!;
     private Panel _pageDialer = null!, _pageLines = null!, _pageRecents = null!, _pageAudio = null!, _pageDevice = null!;
-    private Panel? _activation = null!, _sipSettings = null!, _callPanel = null!;
+    private Panel? _activation = null, _sipSettings = null, _callPanel = null;
 
     // ---- Dialer controls ----
     private TextBox _number = null!;
@@ -97,8 +97,8 @@ public sealed class MainForm : Form
         _updater.Changed += RefreshDeviceInfo;
 
         Text = "GarreTix Softphone";
-        var wnd = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1366, 768);
-        ClientSize = new Size(420, Math.Min(800, wnd.Height - 24));
+        var workArea = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1366, 768);
+        ClientSize = new Size(420, Math.Min(800, workArea.Height - 24));
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterScreen;
         BackColor = Theme.Bg;
@@ -157,9 +157,9 @@ public sealed class MainForm : Form
         {
             if (_activation != null) return; // activation screen keeps its own plain look
             using var small = Theme.Semi(8.5f);
-            var notic = new Rectangle(0, dq(110), _header.Width - dq(78), dq(20));
-            if (S.Rtl) notic = new Rectangle(dq(78), dq(110), _header.Width - dq(90), dq(20));
-            TextRenderer.DrawText(e.Graphics, S.T("DO NOT DIST."), small, notic,
+            var dndLabelBounds = new Rectangle(0, ScaleForDpi(110), _header.Width - ScaleForDpi(78), ScaleForDpi(20));
+            if (S.Rtl) dndLabelBounds = new Rectangle(ScaleForDpi(78), ScaleForDpi(110), _header.Width - ScaleForDpi(90), ScaleForDpi(20));
+            TextRenderer.DrawText(e.Graphics, S.T("DO NOT DIST."), small, dndLabelBounds,
                 Color.FromArgb(225, 255, 255, 255), S.Trailing(TextFormatFlags.VerticalCenter));
         };
         bool rtl0 = S.Rtl;
@@ -240,7 +240,7 @@ public sealed class MainForm : Form
             if (_cfg?.Account == null) ShowActivation();
             else if (inCall) BuildCallPanel(); // rebuilds over the host, above the tab pages
         }
-        catch (Exception ex) { Log("UI rebuild failed: " + ex + ""); }
+        catch (Exception ex) { Log("UI rebuild failed: " + ex); }
     }
 
     private void DragWindow(object? sender, MouseEventArgs e)
@@ -339,20 +339,20 @@ public sealed class MainForm : Form
         {
             if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; StartCall(_number.Text.Trim()); }
         };
-        var pillBack = new PillButton
+        var btnBackspace = new PillButton
         {
             Location = new Point(316, 15), Size = new Size(42, 34), Text = "←", Radius = 11,
             Fill = Theme.Card, Hover = Color.FromArgb(240, 245, 251), TextColor = Theme.Muted,
             BorderColor = Theme.Line, Font = Theme.F(12f)
         };
-        pillBack.Click += (_, __) =>
+        btnBackspace.Click += (_, __) =>
         {
             if (_number.Text.Length > 0)
                 _number.Text = _number.Text.Substring(0, _number.Text.Length - 1);
             _number.SelectionStart = _number.Text.Length;
         };
         display.Controls.Add(_number);
-        display.Controls.Add(pillBack);
+        display.Controls.Add(btnBackspace);
 
         // Dialpad
         var pad = BuildDialpad(digit =>
@@ -1104,7 +1104,7 @@ public sealed class MainForm : Form
             using var form = new PortCheckForm(_cfg, Log);
             form.ShowDialog(this);
         }
-        catch (Exception ex) { Log("PORTCHECK failed to open: " + ex + ""); }
+        catch (Exception ex) { Log("PORTCHECK failed to open: " + ex); }
     }
 
     private void HideActivation()
@@ -1293,7 +1293,7 @@ public sealed class MainForm : Form
         }
         catch (Exception ex)
         {
-            Log("ACTIVATE ERROR " + ex + "");
+            Log("ACTIVATE ERROR " + ex);
             status.ForeColor = Theme.Red;
             status.Text = S.T("Connection error — details are in the log.");
         }
@@ -1697,7 +1697,7 @@ public sealed class MainForm : Form
         {
             _host.Controls.Remove(_callPanel);
             _callPanel.Dispose();
-            _callPanel = null!;
+            _callPanel = null;
         }
         _btnAnswer = _btnReject = _btnEnd = _btnCompleteTransfer = null!; _btnMute = _btnHold = null!;
         _tabs.Enabled = true;
@@ -1739,7 +1739,7 @@ public sealed class MainForm : Form
         }
         catch (Exception ex)
         {
-            Log("LOAD ERROR " + ex + "");
+            Log("LOAD ERROR " + ex);
             ShowActivation(S.T("Stored configuration could not be opened. Activate again."));
         }
     }
@@ -1829,7 +1829,7 @@ public sealed class MainForm : Form
         }
         catch (Exception ex)
         {
-            Log("PROVISION ERROR " + ex + "");
+            Log("PROVISION ERROR " + ex);
             return 0;
         }
     }
@@ -1999,5 +1999,5 @@ public sealed class MainForm : Form
         FlatStyle = FlatStyle.Flat, Font = Theme.F(9.5f), BackColor = Color.White
     };
 
-    private int dq(int v) => v * _header.DeviceDpi / 96;
+    private int ScaleForDpi(int v) => v * _header.DeviceDpi / 96;
 }

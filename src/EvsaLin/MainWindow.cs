@@ -9,6 +9,7 @@ using Avalonia.Threading;
 using System.Diagnostics;
 using System.Net.NetworkInformation;
 using System.Text.Json;
+using Ellipse = Avalonia.Controls.Shapes.Ellipse;
 
 namespace EvsaLin;
 
@@ -28,7 +29,7 @@ public class MainWindow : Window
     private readonly TextBlock _headerTitle, _headerSubtitle, _headerInitials;
     private readonly Border _statusPill;
     private readonly TextBlock _statusPillText;
-    private readonly Ellipse2 _statusDot;
+    private readonly Ellipse _statusDot;
     private readonly ToggleSwitch _dnd;
     private readonly StackPanel _tabs;
     private readonly Panel _content;
@@ -42,7 +43,7 @@ public class MainWindow : Window
     private TextBox _number = new();
     private Border _connectionStrip = new();
     private TextBlock _connectionTitle = new(), _connectionSub = new();
-    private Ellipse2 _connectionDot = new();
+    private Ellipse _connectionDot = new();
     private Border _callButton = new();
     private TextBlock _callButtonText = new();
     private StackPanel _recentsList = new() { Spacing = 8 };
@@ -52,7 +53,7 @@ public class MainWindow : Window
 
     private TextBlock _callWho = new(), _callState = new();
     private StackPanel? _callActionsRow, _callKeypadRow, _callTransferCard, _bottomBar, _answerRow;
-    private Border? _endRow, _muteButton, _holdButton, _completeTransfer;
+    private Border? _endCallButton, _muteButton, _holdButton, _completeTransfer;
     private DispatcherTimer? _callTimer, _ringTimer;
 
     private DispatcherTimer? _heartbeatTimer, _provisionTimer, _updateTimer;
@@ -118,7 +119,7 @@ public class MainWindow : Window
         _headerSubtitle = new TextBlock();
         _statusPill = new Border();
         _statusPillText = new TextBlock();
-        _statusDot = new Ellipse2();
+        _statusDot = new Ellipse();
         _dnd = new ToggleSwitch();
 
         _tabs = new StackPanel { Orientation = Orientation.Horizontal };
@@ -288,7 +289,7 @@ public class MainWindow : Window
 
         var footer = new TextBlock
         {
-            Text = "GarreTix Softphone 0.8.1   •   www.vendor.example",
+            Text = "GarreTix Softphone " + AppInfo.Version + "   •   www.vendor.example",
             Foreground = Muted,
             FontSize = 11,
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -576,9 +577,8 @@ public class MainWindow : Window
         }
         else
         {
-            foreach (var line in lines)
+            foreach (var item in lines)
             {
-                var item = line;
                 _blfList.Children.Add(MakeLineRow(item.Label, item.Extension, BlfColour(item.State), BlfText(item.State), () => UseLine(item.Extension)));
             }
         }
@@ -638,7 +638,7 @@ public class MainWindow : Window
 
     private static Border MakeLineRow(string label, string number, IBrush colour, string state, Action onClick)
     {
-        var dot = new Ellipse2 { Width = 10, Height = 10, Fill = colour };
+        var dot = new Ellipse { Width = 10, Height = 10, Fill = colour };
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         Grid.SetColumn(dot, 0);
 
@@ -788,9 +788,8 @@ public class MainWindow : Window
             return;
         }
 
-        foreach (var recent in _settings.Recents)
+        foreach (var item in _settings.Recents)
         {
-            var item = recent;
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             row.Children.Add(new StackPanel
             {
@@ -856,7 +855,7 @@ public class MainWindow : Window
         AddDeviceRow(T("Device id"), GetDeviceId());
         AddDeviceRow(T("SIP registration"), T(_sip.IsRegistered ? "Registered" : _sip.RegistrationStatus));
         AddDeviceRow(T("Do not disturb"), T(_settings.Dnd ? "On" : "Off"));
-        AddDeviceRow(T("App version"), "0.8.1  •  macOS");
+        AddDeviceRow(T("App version"), AppInfo.Version + "  •  macOS");
         AddDeviceRow(T("Updates"), IsMacAppStoreBuild ? T("Managed by the App Store") : _updater.Describe(T));
     }
 
@@ -1214,7 +1213,7 @@ public class MainWindow : Window
 
     private Border MakePortRow(PortCheckTarget target, PortCheckState state, string detail)
     {
-        var dot = new Ellipse2 { Width = 11, Height = 11, Fill = PortColour(state) };
+        var dot = new Ellipse { Width = 11, Height = 11, Fill = PortColour(state) };
         var name = new TextBlock
         {
             Text = target.Name + "   " + target.Where + "   " + target.Protocol,
@@ -1270,7 +1269,7 @@ public class MainWindow : Window
         if (!_portRowFor.TryGetValue(target, out var row)) return;
         if (row.Child is not Grid grid) return;
 
-        if (grid.Children[0] is Ellipse2 dot)
+        if (grid.Children[0] is Ellipse dot)
             dot.Fill = PortColour(state);
 
         if (grid.Children[1] is StackPanel text && text.Children.Count > 1 && text.Children[1] is TextBlock description)
@@ -1464,9 +1463,8 @@ public class MainWindow : Window
         _callActionsRow = actions;
 
         var dtmfPad = new UniformGrid { Columns = 3, Rows = 4 };
-        foreach (string key in new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "*", "0", "#" })
+        foreach (string digit in new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "*", "0", "#" })
         {
-            string digit = key;
             dtmfPad.Children.Add(MakeDialKey(digit, "", async () =>
             {
                 await _sip.SendDtmfAsync(digit[0]);
@@ -1593,7 +1591,7 @@ public class MainWindow : Window
         };
         var bottom = new StackPanel { Spacing = 10, Children = { answerRow, end } };
         _answerRow = answerRow;
-        _endRow = end;
+        _endCallButton = end;
         _bottomBar = bottom;
         RefreshBottomBar();
 
@@ -1632,7 +1630,7 @@ public class MainWindow : Window
     private void RefreshBottomBar()
     {
         if (_answerRow != null) _answerRow.IsVisible = _incomingCall;
-        if (_endRow != null) _endRow.IsVisible = !_incomingCall;
+        if (_endCallButton != null) _endCallButton.IsVisible = !_incomingCall;
     }
 
     private static void SetActionActive(Border? button, bool active, IBrush activeColour)
@@ -1802,7 +1800,7 @@ public class MainWindow : Window
         HideCallPanel();
         _callActionsRow = _callKeypadRow = _callTransferCard = null;
         _bottomBar = _answerRow = null;
-        _endRow = null;
+        _endCallButton = null;
         _muteButton = _holdButton = _completeTransfer = null;
         _incomingCall = false;
         _callWasIncoming = false;

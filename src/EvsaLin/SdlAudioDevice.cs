@@ -81,8 +81,7 @@ internal sealed class SdlAudioDevice : IPcmAudioDevice, IDisposable
             int count = SDL_GetNumAudioDevices(capture ? 1 : 0);
             for (int i = 0; i < count; i++)
             {
-                IntPtr ptr = SDL_GetAudioDeviceName(i, capture ? 1 : 0);
-                string s = Marshal.PtrToStringUTF8(ptr);
+                string s = Marshal.PtrToStringUTF8(SDL_GetAudioDeviceName(i, capture ? 1 : 0));
                 if (!string.IsNullOrEmpty(s)) list.Add(s);
             }
         }

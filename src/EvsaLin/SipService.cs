@@ -21,11 +21,11 @@ internal sealed class SipService : IDisposable
     private TurnClient? _turnClient;
     private PcmAudioEndPoint? _audio;
     private SIPServerUserAgent? _incoming;
-    /// <summary>SPLA-byNavigation: SIP event subscriptions (one per extension).</summary>
+    /// <summary>SIP event subscriptions (one per extension).</summary>
     private readonly List<SIPNotifierClient> _blfClients = new();
     private readonly List<BlfLine> _blfLines = new();
     private readonly object _blfLock = new();
-    /// <summary>SPLA-byNavigation: fires when any extension changes state.</summary>
+    /// <summary>Fires when any extension changes state.</summary>
     public event Action? BlfChanged;
 
     /// <summary>Snapshot of the extension states for the UI.</summary>
@@ -43,7 +43,7 @@ internal sealed class SipService : IDisposable
         }
     }
 
-    // SPLA-advanced-fonie: second call leg used while performing an attended transfer
+    // Second call leg used while performing an attended transfer
     // (the first call is parked on hold while this is being placed).
     private SIPUserAgent? _consultUa;
     private VoIPMediaSession? _consultMedia;
@@ -51,13 +51,13 @@ internal sealed class SipService : IDisposable
 
     private AppConfig? _cfg;
     /// <summary>
-    /// SPLA-audio-codec-optioin: configured audio device names as seen by the user
+    /// Configured audio device names as seen by the user
     /// (resolved to SDL device names at the moment a channel is opened).
     /// </summary>
     private string _playbackDevice = "";
     private string _recordDevice = "";
 
-    /// <summary>SPLA-external-dns (v0.8.1): public IP learned via STUN.</summary>
+    /// <summary>Public IP learned via STUN.</summary>
     private IPAddress? _publicIp;
 
     public bool DndEnabled { get; set; }
@@ -68,21 +68,21 @@ internal sealed class SipService : IDisposable
     public string RemoteParty { get; private set; } = "";
 
     public event Action<bool, string>? RegistrationChanged;
-    /// <summary>SPLA-advanced-fonie: connection changes AND the failed-call reason.</summary>
+    /// <summary>Connection changes AND the failed-call reason.</summary>
     public event Action<SipCallState, string>? CallStateChanged;
 
     public SipService(Action<string> log)
     {
         _log = log;
         SipSorceryLogBridge.Install(log);
-        // SPLA-audio-codec-optioin: SDL3 must be up before the device picker runs.
+        // SDL2 must be up before the device picker runs.
         SdlAudioDevice.Init(_log);
     }
 
-    /// <summary>SPLA-audio-codec-optioin: speaker names offered in Settings.</summary>
+    /// <summary>Speaker names offered in Settings.</summary>
     public static List<string> PlaybackDevices() => SdlAudioDevice.Devices(false);
 
-    /// <summary>SPLA-audio-codec-optioin: microphone names offered in Settings.</summary>
+    /// <summary>Microphone names offered in Settings.</summary>
     public static List<string> RecordingDevices() => SdlAudioDevice.Devices(true);
 
     /// <summary>
@@ -146,7 +146,7 @@ internal sealed class SipService : IDisposable
             _ua.OnIncomingCall += OnIncomingCall;
             _ua.OnTransferNotify += (sipFrag) => _log($"SIP transfer notify: {sipFrag}");
 
-            // SPLA-call-hold-unhold: log the peer-initiated hold transitions.
+            // Log the peer-initiated hold transitions.
             _ua.RemotePutOnHold += () => _log("SIP remote put us on hold");
             _ua.RemoteTookOffHold += () => _log("SIP remote took us off hold");
 
@@ -207,7 +207,7 @@ internal sealed class SipService : IDisposable
         RegistrationStatus = status;
         RegistrationChanged?.Invoke(registered, status);
 
-        // SPLA-byNavigation: once we are registered, hook extension presence.
+        // Once we are registered, hook extension presence.
         if (registered && !wasRegistered && _cfg is not null)
             StartBlf(_cfg);
         else if (!registered && wasRegistered)
@@ -215,7 +215,7 @@ internal sealed class SipService : IDisposable
     }
 
     /// <summary>
-    /// SPLA-byNavigation: subscribes to the dialog event package for each
+    /// Subscribes to the dialog event package for each
     /// configured telephony.Blf extension and folds the
     /// application/dialog-info+xml state into the grid.
     /// </summary>
@@ -226,7 +226,7 @@ internal sealed class SipService : IDisposable
         var account = cfg.Account;
         if (entries is null || entries.Length == 0 || _transport is null || account is null)
             return;
-        // SPLA-advanced-fonie: backend-disabled extension states -> no grid subscriptions.
+        // Backend-disabled extension states -> no grid subscriptions.
         if (cfg.Features is { Blf: false })
             return;
         var domain = FirstNonEmpty(account.Domain, account.Server) ?? "";
@@ -262,7 +262,7 @@ internal sealed class SipService : IDisposable
         if (any) BlfChanged?.Invoke();
     }
 
-    /// <summary>SPLA-advanced-fonie: folds an application/dialog-info+xml body
+    /// <summary>Folds an application/dialog-info+xml body
     /// into the line state (raises BlfChanged only on a real change).</summary>
     private void OnBlfNotification(BlfLine line, string body)
     {
@@ -301,7 +301,7 @@ internal sealed class SipService : IDisposable
         lock (_blfLock) _blfLines.Clear();
     }
 
-    /// <summary>SPLA-external-dns (v0.8.1): kicks off STUN resolution of the
+    /// <summary>Kicks off STUN resolution of the
     /// public IP when the NAT settings enable it.</summary>
     private void ResolveStun(AppConfig cfg)
     {
@@ -323,7 +323,7 @@ internal sealed class SipService : IDisposable
         });
     }
 
-    /// <summary>SPLA-audio-codec-optioin: applies the configured codec allow-list
+    /// <summary>Applies the configured codec allow-list
     /// to the SIP audio endpoint.</summary>
     private void ApplyCodecs()
     {
@@ -331,16 +331,15 @@ internal sealed class SipService : IDisposable
         {
             var allowed = AllowedCodecs();
             if (allowed is null) return;
-            Func<AudioFormat, bool> keep = format => allowed.Contains(format.Codec.ToString().ToUpperInvariant());
-            _audio?.RestrictFormats(keep);
+            _audio?.RestrictFormats(format => allowed.Contains(format.Codec.ToString().ToUpperInvariant()));
             _log($"SIP codecs restricted to {string.Join(", ", allowed)}");
         }
         catch (Exception ex) { _log($"SIP codec restriction failed: {ex.Message}"); }
     }
 
     /// <summary>
-    /// SPLA-audio-codec-optioin: resolves the device the user picked in Settings
-    /// with SDL3. A name that has since vanished falls back to the system
+    /// Resolves the device the user picked in Settings
+    /// with SDL2. A name that has since vanished falls back to the system
     /// default — and says so in the log.
     /// </summary>
     private string ResolveDevice(string preferred, bool recording)
@@ -365,7 +364,7 @@ internal sealed class SipService : IDisposable
         return "";
     }
 
-    /// <summary>SPLA-advanced-fonie: same codec allow-list for the consult leg.</summary>
+    /// <summary>Same codec allow-list for the consult leg.</summary>
     private void ApplyConsultCodecs()
     {
         try
@@ -373,8 +372,7 @@ internal sealed class SipService : IDisposable
             var allowed = AllowedCodecs();
             if (allowed is null)
                 return;
-            Func<AudioFormat, bool> keep = format => allowed.Contains(format.Codec.ToString().ToUpperInvariant());
-            _consultAudio?.RestrictFormats(keep);
+            _consultAudio?.RestrictFormats(format => allowed.Contains(format.Codec.ToString().ToUpperInvariant()));
         }
         catch (Exception ex)
         {
@@ -396,7 +394,7 @@ internal sealed class SipService : IDisposable
 
     private async Task<VoIPMediaSession?> CreateMediaSessionAsync()
     {
-        // SDL3 names resolved against what the machine actually has (see
+        // SDL2 names resolved against what the machine actually has (see
         // ResolveDevice) — a vanished device falls back to the default.
         var playbackName = ResolveDevice(_playbackDevice, recording: false);
         var recordDevice = ResolveDevice(_recordDevice, recording: true);
@@ -405,7 +403,7 @@ internal sealed class SipService : IDisposable
         ApplyCodecs();
         var endPoints = new MediaEndPoints { AudioSink = _audio, AudioSource = _audio };
 
-        // SPLA-advanced-fonie: TURN relay first.
+        // TURN relay first.
         var nat = _cfg?.Nat;
         if (nat is not null && nat.TurnEnable && !string.IsNullOrWhiteSpace(nat.TurnServer)
             && !string.IsNullOrWhiteSpace(nat.TurnUsername) && !string.IsNullOrWhiteSpace(nat.TurnPassword))
@@ -436,8 +434,8 @@ internal sealed class SipService : IDisposable
         RemoteParty = "";
     }
 
-    /// <summary>SPLA-advanced-fonie: full teardown of an audio endpoint — the
-    /// audio source, the sink and the underlying SDL3 device.</summary>
+    /// <summary>Full teardown of an audio endpoint — the
+    /// audio source, the sink and the underlying SDL2 device.</summary>
     private static void CloseAudio(PcmAudioEndPoint? audio)
     {
         if (audio is null) return;
@@ -497,7 +495,7 @@ internal sealed class SipService : IDisposable
             var from = request.Header?.From?.FromURI?.User ?? "Unknown";
             if (DndEnabled)
             {
-                // BDA-GarreTix: honour Do Not Disturb even if a call slipped through.
+                // Honour Do Not Disturb even if a call slipped through.
                 _log($"SIP incoming call from {from} rejected (DND)");
                 uas.Reject(SIPResponseStatusCodesEnum.TemporarilyNotAvailable, "Do not disturb");
                 return;
@@ -537,7 +535,7 @@ internal sealed class SipService : IDisposable
             _media = await CreateMediaSessionAsync();
             var uas = _incoming;
             _incoming = null;
-            // SPLA-external-dns (v0.8.1): pass the STUN-learned public IP into
+            // Pass the STUN-learned public IP into
             // Answer() so the SDP carries it.
             var ok = await _ua.Answer(uas, _media, _publicIp);
             CallStateChanged?.Invoke(ok ? SipCallState.Connected : SipCallState.Failed, RemoteParty);
@@ -628,7 +626,7 @@ internal sealed class SipService : IDisposable
         catch (Exception ex) { _log($"SIP blind transfer error: {ex.Message}"); return false; }
     }
 
-    // --- SPLA-advanced-fonie: attended transfer / conference ---
+    // --- attended transfer / conference ---
 
     /// <summary>
     /// Starts an attended transfer: parks the current call on hold and starts a
@@ -729,12 +727,12 @@ internal sealed class SipService : IDisposable
         {
             switch ((int)response.Status)
             {
-                case 486: return "Line busy";
-                case 404: return "Number not found";
-                case 403: return "Rejected by server";
-                case 408: return "No answer";
-                case 480: return "Unavailable";
-                case 603: return "Declined";
+                case (int)SIPResponseStatusCodesEnum.BusyHere: return "Line busy";
+                case (int)SIPResponseStatusCodesEnum.NotFound: return "Number not found";
+                case (int)SIPResponseStatusCodesEnum.Forbidden: return "Rejected by server";
+                case (int)SIPResponseStatusCodesEnum.RequestTimeout: return "No answer";
+                case (int)SIPResponseStatusCodesEnum.TemporarilyNotAvailable: return "Unavailable";
+                case (int)SIPResponseStatusCodesEnum.Decline: return "Declined";
                 default: return $"Failed ({(int)response.Status})";
             }
         }
