@@ -61,8 +61,7 @@ internal sealed class ApiClient
 
         try
         {
-            var cfg = JsonSerializer.Deserialize<AppConfig>(raw, JsonOptions());
-            return (cfg, raw, (int)res.StatusCode);
+            return (JsonSerializer.Deserialize<AppConfig>(raw, JsonOptions()), raw, (int)res.StatusCode);
         }
         catch (JsonException ex)
         {

@@ -182,7 +182,7 @@ internal static class PortCheck
         sb.Append("Call-ID: ").Append(callId).Append("\r\n");
         sb.Append("CSeq: 1 OPTIONS\r\n");
         sb.Append("Contact: <sip:portcheck@0.0.0.0>\r\n");
-        sb.Append("User-Agent: GarreTix Softphone ").Append("0.8.1").Append("\r\n");
+        sb.Append("User-Agent: GarreTix Softphone ").Append(AppInfo.Version).Append("\r\n");
         sb.Append("Accept: application/sdp\r\n");
         sb.Append("Content-Length: 0\r\n\r\n");
         return sb.ToString();
@@ -273,7 +273,7 @@ internal static class PortCheck
         var sb = new StringBuilder();
         sb.AppendLine("GarreTix Softphone - connectivity report");
         sb.AppendLine("Generated: " + DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss zzz"));
-        sb.AppendLine("App version: 0.8.1 (" + AppInfo.AppType + ")");
+        sb.AppendLine("App version: " + AppInfo.Version + " (" + AppInfo.AppType + ")");
         if (!string.IsNullOrWhiteSpace(publicIp))
             sb.AppendLine("Public IP: " + publicIp);
         sb.AppendLine();

@@ -725,14 +725,14 @@ internal sealed class SipService : IDisposable
     {
         if (response is not null)
         {
-            switch ((int)response.Status)
+            switch (response.Status)
             {
-                case (int)SIPResponseStatusCodesEnum.BusyHere: return "Line busy";
-                case (int)SIPResponseStatusCodesEnum.NotFound: return "Number not found";
-                case (int)SIPResponseStatusCodesEnum.Forbidden: return "Rejected by server";
-                case (int)SIPResponseStatusCodesEnum.RequestTimeout: return "No answer";
-                case (int)SIPResponseStatusCodesEnum.TemporarilyNotAvailable: return "Unavailable";
-                case (int)SIPResponseStatusCodesEnum.Decline: return "Declined";
+                case SIPResponseStatusCodesEnum.BusyHere: return "Line busy";
+                case SIPResponseStatusCodesEnum.NotFound: return "Number not found";
+                case SIPResponseStatusCodesEnum.Forbidden: return "Rejected by server";
+                case SIPResponseStatusCodesEnum.RequestTimeout: return "No answer";
+                case SIPResponseStatusCodesEnum.TemporarilyNotAvailable: return "Unavailable";
+                case SIPResponseStatusCodesEnum.Decline: return "Declined";
                 default: return $"Failed ({(int)response.Status})";
             }
         }

@@ -72,7 +72,7 @@ internal sealed class Updater
             Proxy = System.Net.WebRequest.DefaultWebProxy,
         };
         _http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(15) };
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("EvsaLin/0.8.1");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd("EvsaLin/" + AppInfo.Version);
 
         try { Directory.CreateDirectory(_dir); } catch { }
         NoteFinishedInstall();
@@ -130,11 +130,11 @@ internal sealed class Updater
         var signatureUri = new UriBuilder(manifestUri) { Path = manifestUri.AbsolutePath + ".sig" }.Uri;
         var signature = await GetSmallAsync(signatureUri);
 
-        byte[] signed;
-        try { signed = Convert.FromBase64String(Encoding.ASCII.GetString(signature).Trim()); }
+        byte[] signatureBytes;
+        try { signatureBytes = Convert.FromBase64String(Encoding.ASCII.GetString(signature).Trim()); }
         catch (FormatException) { throw new InvalidDataException("update.json.sig is not base64"); }
 
-        if (!UpdateKeys.Verify(body, signed))
+        if (!UpdateKeys.Verify(body, signatureBytes))
         {
             _log.Invoke($"UPDATE manifest signature does NOT verify — ignoring {manifestUri}");
             SetStatus("Update failed", "signature");
@@ -151,10 +151,10 @@ internal sealed class Updater
         if (!TryParseVersion(manifest.Version, out var remote))
             throw new InvalidDataException($"the manifest version \"{manifest.Version}\" is not a version");
 
-        TryParseVersion("0.8.1", out var current);
+        TryParseVersion(AppInfo.Version, out var current);
         if (remote <= current)
         {
-            if (_statusKey != "Up to date") _log.Invoke($"UPDATE up to date (0.8.1, server offers {manifest.Version})");
+            if (_statusKey != "Up to date") _log.Invoke($"UPDATE up to date ({AppInfo.Version}, server offers {manifest.Version})");
             SetStatus("Up to date");
             return;
         }
@@ -284,7 +284,7 @@ internal sealed class Updater
             return;
         }
 
-        SaveState(new InstallAttempt { Version = version, From = "0.8.1", At = DateTime.UtcNow });
+        SaveState(new InstallAttempt { Version = version, From = AppInfo.Version, At = DateTime.UtcNow });
         SetStatus("Installing", version);
         _log.Invoke($"UPDATE installing {version} — the app closes now and reopens when the update is done");
 
@@ -318,15 +318,15 @@ internal sealed class Updater
 
         // Running the remembered version means the installer did its job; anything older means it did not,
         // and TryInstall's 24-hour rule already keeps that from turning into a retry loop.
-        TryParseVersion("0.8.1", out var current);
+        TryParseVersion(AppInfo.Version, out var current);
         if (TryParseVersion(state.Version, out var offered) && current >= offered)
         {
-            _log.Invoke($"UPDATE now running 0.8.1 (updated from {state.From})");
+            _log.Invoke($"UPDATE now running {AppInfo.Version} (updated from {state.From})");
             TryDelete(StatePath);
         }
         else
         {
-            _log.Invoke($"UPDATE the install of {state.Version} started at {state.At:u} did not complete — still on 0.8.1");
+            _log.Invoke($"UPDATE the install of {state.Version} started at {state.At:u} did not complete — still on {AppInfo.Version}");
         }
     }
 
