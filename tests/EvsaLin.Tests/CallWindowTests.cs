@@ -90,7 +90,7 @@ public class CallWindowTests
         var (data, window) = Registered();
 
         Ui.Click(window, "LINES");
-        Assert.True(Ui.Shows(window, "Echo"));
+        Assert.True(Ui.WaitFor(() => Ui.Shows(window, "Echo")), string.Join(" | ", Ui.Texts(window).Select(t => t.Text)));
         Assert.True(Ui.WaitFor(() => Ui.Shows(window, "2003   •   Ringing…")));
         Assert.True(Ui.WaitFor(() => Ui.Shows(window, "2003   •   Busy")));
         Assert.True(Ui.WaitFor(() => Ui.Shows(window, "2003   •   Available")));
