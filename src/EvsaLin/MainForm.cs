@@ -602,7 +602,7 @@ public sealed class MainForm : Form
                 var rNum = rtl ? new Rectangle(84, 9, 230, 22) : new Rectangle(48, 9, 230, 22);
                 var rMeta = rtl ? new Rectangle(84, 30, 230, 18) : new Rectangle(48, 30, 230, 18);
                 TextRenderer.DrawText(g, item.Number, f1, rNum, Theme.Ink, S.LeadingLatin(TextFormatFlags.VerticalCenter) | TextFormatFlags.EndEllipsis);
-                string meta = item.When.ToString("dd/MM HH:mm") + (item.Seconds > 0 ? "  •  " + TimeSpan.FromSeconds(item.Seconds).ToString(@"m\:ss") : "");
+                string meta = item.When.ToString("dd/MM HH:mm") + (item.Seconds > 0 ? "  •  " + TimeSpan.FromSeconds(item.Seconds).ToString(item.Seconds >= 3600 ? @"h\:mm\:ss" : @"m\:ss") : "");
                 TextRenderer.DrawText(g, meta, f2, rMeta, Theme.Muted, S.LeadingLatin(TextFormatFlags.VerticalCenter));
                 var dot = rtl ? new Rectangle(326, 20, 18, 18) : new Rectangle(16, 20, 18, 18);
                 using var b = new SolidBrush(item.Direction == "in" ? Theme.Blue : Theme.Green);
@@ -1611,7 +1611,7 @@ public sealed class MainForm : Form
             _callState.Text = S.T(_callStatusText); _callState.ForeColor = Theme.Muted; return;
         }
         var elapsed = DateTime.Now - _callStart;
-        string t = elapsed.ToString(@"mm\:ss");
+        string t = elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
         if (_callHeld) { _callState.Text = S.T("On hold") + "  •  " + t; _callState.ForeColor = Theme.Amber; }
         else if (_callMuted) { _callState.Text = S.T("Muted") + "  •  " + t; _callState.ForeColor = Theme.Red; }
         else { _callState.Text = S.T("Connected") + "  •  " + t; _callState.ForeColor = Theme.Green; }

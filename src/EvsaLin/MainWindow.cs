@@ -129,6 +129,14 @@ public class MainWindow : Window
         Content = _root;
 
         _sip.DndEnabled = _settings.Dnd;
+        _dnd.IsCheckedChanged += (_, _) =>
+        {
+            _settings.Dnd = _dnd.IsChecked ?? false;
+            _settings.Save();
+            _sip.DndEnabled = _settings.Dnd;
+            Log("DND " + (_settings.Dnd ? "enabled" : "disabled"));
+            UpdateHeader();
+        };
         _sip.RegistrationChanged += (registered, status) => OnUi(() =>
         {
             UpdateHeader();
@@ -238,14 +246,6 @@ public class MainWindow : Window
         _dnd.IsChecked = _settings.Dnd;
         _dnd.OnContent = null;
         _dnd.OffContent = null;
-        _dnd.IsCheckedChanged += (_, _) =>
-        {
-            _settings.Dnd = _dnd.IsChecked ?? false;
-            _settings.Save();
-            _sip.DndEnabled = _settings.Dnd;
-            Log("DND " + (_settings.Dnd ? "enabled" : "disabled"));
-            UpdateHeader();
-        };
         var language = MakeSmallButton(Translations.Hebrew ? "EN" : "עב", () =>
         {
             _settings.Language = Translations.Hebrew ? "en" : "he";
@@ -681,6 +681,8 @@ public class MainWindow : Window
 
     private Control BuildAudioPage()
     {
+        _speakerBox = new ComboBox();
+        _micBox = new ComboBox();
         var devices = MakeCard(new StackPanel
         {
             Spacing = 10,
@@ -799,7 +801,7 @@ public class MainWindow : Window
                     new TextBlock { Text = item.Number, FontSize = 15, FontWeight = FontWeight.SemiBold, Foreground = Ink },
                     new TextBlock
                     {
-                        Text = item.When.ToString("dd/MM HH:mm") + (item.Seconds > 0 ? "  •  " + TimeSpan.FromSeconds(item.Seconds).ToString("m\\:ss") : ""),
+                        Text = item.When.ToString("dd/MM HH:mm") + (item.Seconds > 0 ? "  •  " + TimeSpan.FromSeconds(item.Seconds).ToString(item.Seconds >= 3600 ? "h\\:mm\\:ss" : "m\\:ss") : ""),
                         FontSize = 11,
                         Foreground = Muted
                     }
@@ -1694,7 +1696,8 @@ public class MainWindow : Window
             return;
         }
 
-        string elapsed = (DateTime.Now - _callStart).ToString("mm\\:ss");
+        var duration = DateTime.Now - _callStart;
+        string elapsed = duration.ToString(duration.TotalHours >= 1 ? "h\\:mm\\:ss" : "mm\\:ss");
         if (_callHeld)
         {
             _callState.Text = T("On hold") + "  •  " + elapsed;

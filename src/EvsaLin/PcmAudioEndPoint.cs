@@ -116,7 +116,7 @@ internal sealed class PcmAudioEndPoint : IAudioSource, IAudioSink
         if (_sourcePaused) Array.Clear(pcm);
         try
         {
-            OnAudioSourceRawSample?.Invoke(AudioSamplingRatesEnum.Rate8KHz, FrameMilliseconds, pcm);
+            OnAudioSourceRawSample?.Invoke((AudioSamplingRatesEnum)format.ClockRate, FrameMilliseconds, pcm);
             byte[] encoded = _encoder.EncodeAudio(pcm, format);
             uint timestamp = (uint)((long)pcm.Length * format.RtpClockRate / format.ClockRate);
             OnAudioSourceEncodedSample?.Invoke(timestamp, encoded);

@@ -83,6 +83,7 @@ internal static class PortCheck
             addrs = await Dns.GetHostAddressesAsync(target.Host, ct);
             if (addrs.Length == 0) throw new SocketException((int)SocketError.HostNotFound);
         }
+        catch (OperationCanceledException) { throw; }
         catch (Exception ex)
         {
             r.State = PortCheckState.DnsFailed;

@@ -17,14 +17,14 @@ namespace EvsaLin;
 /// </summary>
 /// <remarks>
 /// The app's own directory and bundle are probed first, then the usual Homebrew and framework
-/// locations; if none loads, the default probe is left to the runtime.
+/// locations; if none loads, the runtime's default probe is tried.
 /// </remarks>
 internal static class SdlNative
 {
     private static bool _installed;
 
     /// <summary>
-    /// The full path of the libSDL2 that was loaded, if any.
+    /// The full path of the libSDL2 that was loaded, or the name the default probe loaded, if any.
     /// </summary>
     public static string? LoadedFrom { get; private set; }
 
@@ -49,8 +49,13 @@ internal static class SdlNative
                         return handle;
                     }
                 }
-                Failure = "libSDL2 was not found in the bundle or on this Mac";
                 log("SDL2 not found in any known location — falling back to the default probe");
+                if (NativeLibrary.TryLoad(name, assembly, searchPath, out var probed))
+                {
+                    LoadedFrom = name;
+                    return probed;
+                }
+                Failure = "libSDL2 was not found in the bundle or on this Mac";
                 return IntPtr.Zero;
             });
         }

@@ -539,11 +539,13 @@ internal sealed class SipService : IDisposable
             // Answer() so the SDP carries it.
             var ok = await _ua.Answer(uas, _media, _publicIp);
             CallStateChanged?.Invoke(ok ? SipCallState.Connected : SipCallState.Failed, RemoteParty);
+            if (!ok) CleanupMedia();
             return ok;
         }
         catch (Exception ex)
         {
             _log($"SIP answer error: {ex}");
+            CleanupMedia();
             CallStateChanged?.Invoke(SipCallState.Failed, "Answer failed");
             return false;
         }

@@ -228,7 +228,7 @@ internal sealed class Updater
             while ((n = await input.ReadAsync(chunk)) > 0)
             {
                 total += n;
-                if (total > size) throw new InvalidDataException($"the download is larger than the manifest says");
+                if (total > size) break; // the check below deletes it
                 hash.AppendData(chunk, 0, n);
                 await output.WriteAsync(chunk.AsMemory(0, n));
             }
